@@ -554,7 +554,7 @@ namespace ZALREREN
                     var el = doc.SelectSingleNode("//xn:container/xn:" + parName.Replace("/", "/xn:"), nsmgr);
                     if (el != null)
                     {
-                        if (parName == "header" | parName == "content")
+                        if (parName.Replace("container/", "") == "header" | parName.Replace("container/", "") == "content")
                             el.InnerXml = TextValidating(parValue);
                         else
                             el.InnerXml = parValue;
@@ -1848,8 +1848,7 @@ namespace ZALREREN
 
                 var cntName = ConvertFromBase64String(cntName64);
 
-                var signingCert = new X509Certificate2();
-                signingCert.Import(certPath, certPass, X509KeyStorageFlags.Exportable);
+                var signingCert = new X509Certificate2(certPath, certPass, X509KeyStorageFlags.Exportable);
 
                 if (!signingCert.HasPrivateKey)
                 {
@@ -1974,8 +1973,7 @@ namespace ZALREREN
                     ConvertFromBase64String(tsaService64);
 
                 var certData = Convert.FromBase64String(certData64);
-                var signingCert = new X509Certificate2();
-                signingCert.Import(certData, certPass, X509KeyStorageFlags.Exportable);
+                var signingCert = new X509Certificate2(certData, certPass, X509KeyStorageFlags.Exportable);
 
                 if (!signingCert.HasPrivateKey)
                 {
@@ -2425,8 +2423,7 @@ namespace ZALREREN
                 var cntName = ConvertFromBase64String(cntName64);
                 var sigId = ConvertFromBase64String(sigId64);
 
-                var signingCert = new X509Certificate2();
-                signingCert.Import(certPath, certPass, X509KeyStorageFlags.Exportable);
+                var signingCert = new X509Certificate2(certPath, certPass, X509KeyStorageFlags.Exportable);
 
                 if (!signingCert.HasPrivateKey)
                 {
@@ -2585,8 +2582,7 @@ namespace ZALREREN
                     ConvertFromBase64String(tsaService64);
 
                 var certData = Convert.FromBase64String(certData64);
-                var signingCert = new X509Certificate2();
-                signingCert.Import(certData, certPass, X509KeyStorageFlags.Exportable);
+                var signingCert = new X509Certificate2(certData, certPass, X509KeyStorageFlags.Exportable);
 
                 if (!signingCert.HasPrivateKey)
                 {
@@ -3040,8 +3036,7 @@ namespace ZALREREN
                 var cntName = ConvertFromBase64String(cntName64);
                 var sigId = ConvertFromBase64String(sigId64);
 
-                var cert = new X509Certificate2();
-                cert.Import(certPath, certPass, X509KeyStorageFlags.DefaultKeySet);
+                var cert = new X509Certificate2(certPath, certPass, X509KeyStorageFlags.DefaultKeySet);
 
 
                 var cnt = cs.GetCnt(cntName);
@@ -3130,8 +3125,7 @@ namespace ZALREREN
                     certPass = ConvertFromBase64String(certPass64);
 
                 var certData = Convert.FromBase64String(certData64);
-                var cert = new X509Certificate2();
-                cert.Import(certData, certPass, X509KeyStorageFlags.DefaultKeySet);
+                var cert = new X509Certificate2(certData, certPass, X509KeyStorageFlags.DefaultKeySet);
 
                 var cnt = cs.GetCnt(cntName);
 
@@ -3666,8 +3660,7 @@ namespace ZALREREN
                     certPass = ConvertFromBase64String(certPass64);
 
                 var certData = Convert.FromBase64String(certData64);
-                var cert = new X509Certificate2();
-                cert.Import(certData, certPass, X509KeyStorageFlags.Exportable);
+                var cert = new X509Certificate2(certData, certPass, X509KeyStorageFlags.Exportable);
 
                 if (cert != null)
                 {
@@ -4745,7 +4738,7 @@ namespace ZALREREN
                             {
                                 if (doc.XadesSignature.Signature.Id == sigId)
                                 {
-                                    cert.Import(doc.XadesSignature.GetSigningCertificate().RawData);
+                                    cert = new X509Certificate2(doc.XadesSignature.GetSigningCertificate().RawData);
                                     break;
                                 }
                             }
@@ -4815,8 +4808,7 @@ namespace ZALREREN
                 var errors = new List<string>();
 
                 var certData = Convert.FromBase64String(certData64);
-                var cert = new X509Certificate2();
-                cert.Import(certData, certPass, X509KeyStorageFlags.DefaultKeySet);
+                var cert = new X509Certificate2(certData, certPass, X509KeyStorageFlags.DefaultKeySet);
 
                 if (cert.NotAfter < DateTime.Now)
                 {
@@ -4883,8 +4875,7 @@ namespace ZALREREN
                 var errors = new List<string>();
 
                 var certData = Convert.FromBase64String(certData64);
-                var cert = new X509Certificate2();
-                cert.Import(certData, certPass, X509KeyStorageFlags.DefaultKeySet);
+                var cert = new X509Certificate2(certData, certPass, X509KeyStorageFlags.DefaultKeySet);
 
                 result = "OK";
                 X509Certificate2UI.DisplayCertificate(cert);
@@ -4948,8 +4939,7 @@ namespace ZALREREN
                                     break;
                                 }
 
-                                var cert = new X509Certificate2();
-                                cert.Import(doc.XadesSignature.GetSigningCertificate().RawData);
+                                var cert = new X509Certificate2(doc.XadesSignature.GetSigningCertificate().RawData);
 
                                 var key_usage = "all";
                                 var extensions = new X509Extension[cert.Extensions.Count];
@@ -4980,7 +4970,7 @@ namespace ZALREREN
                                 {
                                     foreach (Microsoft.Xades.XadesSignedXml cs in doc.XadesSignature.XadesObject.QualifyingProperties.UnsignedProperties.UnsignedSignatureProperties.CounterSignatureCollection)
                                     {
-                                        cert.Import(cs.GetSigningCertificate().RawData);
+                                        cert = new X509Certificate2(cs.GetSigningCertificate().RawData);
                                         counter_signatures = counter_signatures + "<counter_signature id='" + ((SignedXml)cs).Signature.Id +
                                             "' serial='" + cert.SerialNumber + 
                                             "' thumbprint='" + cert.Thumbprint + "' subject='" + cert.Subject + "'/>";
@@ -5045,8 +5035,7 @@ namespace ZALREREN
                             {
                                 if (doc.XadesSignature.Signature.Id == sigId)
                                 {
-                                    var cert = new X509Certificate2();
-                                    cert.Import(doc.XadesSignature.GetSigningCertificate().RawData);
+                                    var cert = new X509Certificate2(doc.XadesSignature.GetSigningCertificate().RawData);
                                     result += "<root><version>" + (cert.Version).ToString() +
                                         "</version><serial>" + cert.SerialNumber +
                                         "</serial><thumbprint>" + cert.Thumbprint +
@@ -5143,8 +5132,7 @@ namespace ZALREREN
                 }
 
                 var certData = Convert.FromBase64String(certData64);
-                var cert = new X509Certificate2();
-                cert.Import(certData, certPass, X509KeyStorageFlags.DefaultKeySet);
+                var cert = new X509Certificate2(certData, certPass, X509KeyStorageFlags.DefaultKeySet);
 
                 result += "<root><version>" + (cert.Version).ToString() +
                                         "</version><serial>" + cert.SerialNumber +

@@ -497,7 +497,7 @@ namespace ZALREREN
                                     {
                                         tdCN = inputMessage.Split('&')[5].Substring(inputMessage.Split('&')[5].Split('=')[0].Length + 1);
                                     }
-                                    returnStr = ZalreRen.SignSignature2(inputMessage.Split('&')[1].Substring(inputMessage.Split('&')[1].Split('=')[0].Length + 1), inputMessage.Split('&')[2].Substring(inputMessage.Split('&')[2].Split('=')[0].Length + 1), inputMessage.Split('&')[4].Substring(inputMessage.Split('&')[4].Split('=')[0].Length + 1), tdCN, null);
+                                    returnStr = ZalreRen.SignSignature3(inputMessage.Split('&')[1].Substring(inputMessage.Split('&')[1].Split('=')[0].Length + 1), inputMessage.Split('&')[2].Substring(inputMessage.Split('&')[2].Split('=')[0].Length + 1), inputMessage.Split('&')[4].Substring(inputMessage.Split('&')[4].Split('=')[0].Length + 1), tdCN);
                                 }
                                 break;
 
