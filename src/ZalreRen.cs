@@ -3557,7 +3557,7 @@ namespace ZALREREN
                     {
                         var recipient = child.Attributes.GetNamedItem("Recipient").Value;
 
-                        var store = new X509Store("MY", StoreLocation.CurrentUser);
+                        var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
                         store.Open(OpenFlags.ReadOnly);
                         var collection = store.Certificates.Find(X509FindType.FindBySerialNumber, recipient, false);
                         store.Close();

@@ -88,7 +88,7 @@ namespace FirmaXadesNet
             // Дайджесты ссылок и значение подписи считаются по элементам в том месте документа, где они стоят.
             XmlSigning.SetDigest(content, doc.SelectSingleNode("//*[@Id='" + uri.Substring(1) + "']"), digest);
             XmlSigning.SetDigest(properties, signedProperties, digest);
-            signatureValue.InnerText = Convert.ToBase64String(parameters.Signer.SignData(XmlSigning.Canonicalize(signedInfo), digest));
+            signatureValue.InnerText = Convert.ToBase64String(parameters.Signer.SignData(XmlSigning.Canonicalize(signedInfo, true), digest));
 
             SignatureId = "Signature-" + id;
             return signature;
@@ -200,8 +200,10 @@ namespace FirmaXadesNet
 
         /// <summary>
         /// Каноническая форма (C14N) элемента вместе с объявлениями пространств имён, действующими в его месте документа.
+        /// Для ds:SignedInfo (ownPrefixOnly) берутся, как при проверке в SignedXml Mono, только пространство имён
+        /// по умолчанию и пространство префикса самого элемента.
         /// </summary>
-        public static byte[] Canonicalize(XmlElement element)
+        public static byte[] Canonicalize(XmlElement element, bool ownPrefixOnly = false)
         {
             var tmp = new XmlDocument { PreserveWhitespace = true };
             var copy = (XmlElement)tmp.AppendChild(tmp.ImportNode(element, true));
@@ -209,7 +211,8 @@ namespace FirmaXadesNet
             {
                 foreach (XmlAttribute attribute in node.Attributes)
                 {
-                    if ((attribute.Prefix == "xmlns" || attribute.Name == "xmlns") && !copy.HasAttribute(attribute.Name))
+                    var inScope = ownPrefixOnly ? attribute.Name == "xmlns" || attribute.Name == "xmlns:" + element.Prefix : attribute.Prefix == "xmlns" || attribute.Name == "xmlns";
+                    if (inScope && !copy.HasAttribute(attribute.Name))
                         copy.SetAttributeNode((XmlAttribute)tmp.ImportNode(attribute, true));
                 }
             }

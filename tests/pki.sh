@@ -1,0 +1,55 @@
+#!/usr/bin/env bash
+# Тестовая PKI: УЦ с CRL и пользовательский сертификат (.pfx), установленные в хранилища Mono и системы.
+# Запуск: pki.sh КАТАЛОГ ПАРОЛЬ
+set -eu
+dir=$1 pass=$2
+mkdir -p "$dir" && cd "$dir"
+rm -rf db && mkdir db && touch db/index.txt && echo 1000 > db/serial && echo 1000 > db/crlnumber
+cat > ca.cnf <<CNF
+[ca]
+default_ca = test_ca
+[test_ca]
+dir = db
+database = db/index.txt
+serial = db/serial
+crlnumber = db/crlnumber
+new_certs_dir = db
+default_md = sha256
+default_days = 365
+default_crl_days = 30
+policy = any
+crl_extensions = crl_ext
+copy_extensions = none
+[any]
+commonName = supplied
+[crl_ext]
+authorityKeyIdentifier = keyid:always
+[ca_ext]
+basicConstraints = critical,CA:true
+keyUsage = critical,keyCertSign,cRLSign
+subjectKeyIdentifier = hash
+[user_ext]
+basicConstraints = CA:false
+keyUsage = critical,digitalSignature,nonRepudiation,keyEncipherment,dataEncipherment
+extendedKeyUsage = clientAuth,emailProtection
+subjectKeyIdentifier = hash
+authorityKeyIdentifier = keyid,issuer
+crlDistributionPoints = URI:http://localhost/ca.crl
+CNF
+openssl req -x509 -newkey rsa:2048 -nodes -keyout ca.key -out ca.crt -days 365 -subj "/CN=ZALREREN Test CA" \
+  -config ca.cnf -extensions ca_ext 2>/dev/null
+openssl ca -batch -config ca.cnf -gencrl -keyfile ca.key -cert ca.crt -out ca.crl.pem 2>/dev/null
+openssl crl -in ca.crl.pem -outform DER -out ca.crl
+for who in user other; do
+  openssl req -newkey rsa:2048 -nodes -keyout $who.key -out $who.csr -subj "/CN=ZALREREN Test $who" 2>/dev/null
+  openssl ca -batch -config ca.cnf -keyfile ca.key -cert ca.crt -in $who.csr -out $who.pem -extensions user_ext 2>/dev/null
+  openssl x509 -in $who.pem -outform DER -out $who.crt
+  openssl pkcs12 -export -in $who.pem -inkey $who.key -out $who.pfx -passout pass:$pass \
+    -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1
+done
+cp ca.crt /usr/local/share/ca-certificates/zalreren-test-ca.crt && update-ca-certificates >/dev/null 2>&1
+rm -rf ~/.config/.mono/certs
+certmgr -add -c Trust ca.crt >/dev/null
+certmgr -add -crl CA ca.crl >/dev/null
+certmgr -add -c My user.crt >/dev/null
+certmgr -importKey -c -p "$pass" My user.pfx >/dev/null
