@@ -4,7 +4,7 @@ using System.Windows.Forms;
 
 namespace ZALREREN
 {
-    static class Program
+    public static class Program
     {
         /// <summary>
         /// Главная точка входа для приложения.

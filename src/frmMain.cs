@@ -360,7 +360,7 @@ namespace ZALREREN
                                 {
                                     if (!string.IsNullOrEmpty(saveDocPath))
                                     {
-                                        string saveDir = Path.GetFullPath(saveDocPath).TrimEnd('\\') + "\\";
+                                        string saveDir = Path.GetFullPath(saveDocPath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                                         string saveFile = Path.GetFullPath(saveDocPath + "\\" + ZalreRen.ConvertFromBase64String(guid));
                                         if (!saveFile.StartsWith(saveDir, StringComparison.OrdinalIgnoreCase) || saveFile.Length == saveDir.Length)
                                         {

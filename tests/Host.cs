@@ -1,0 +1,154 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Xunit;
+using ZALREREN;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ZALREREN.Tests
+{
+    /// <summary>
+    /// Настоящая программа: тестовая PKI, служба TSA на свободном порту и frmMain на http://localhost:57336/.
+    /// </summary>
+    public sealed class Host : IDisposable
+    {
+        public const string Password = "Secret1";
+        public const string Url = "http://localhost:57336/";
+        public const string Store = "<root><StoreLocation>CurrentUser</StoreLocation><StoreName>My</StoreName><Flag>0</Flag><Multy>0</Multy></root>";
+        public static readonly string Pki = Path.Combine(Path.GetTempPath(), "zalreren-pki");
+        public readonly string TsaUrl;
+        private readonly HttpListener tsa;
+        public frmMain Form;
+
+        public Host()
+        {
+            Program.Startup();
+            Run("bash", "pki.sh \"" + Pki + "\" " + Password);
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            TsaUrl = "http://localhost:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+            probe.Stop();
+            tsa = TsaServer.Program.Start(TsaUrl);
+            Start();
+        }
+
+        /// <summary>
+        /// Запускает frmMain так же, как Program.Main, и ждёт, пока служба ответит.
+        /// </summary>
+        public void Start()
+        {
+            var ready = new ManualResetEventSlim();
+            var ui = new Thread(() =>
+            {
+                Form = new frmMain();
+                Form.Load += (s, e) => ready.Set();
+                Application.Run(Form);
+            });
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.IsBackground = true;
+            ui.Start();
+            Assert.True(ready.Wait(60000));
+        }
+
+        public void Dispose()
+        {
+            tsa.Stop();
+        }
+
+        public static string Run(string file, string args)
+        {
+            var psi = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            using (var p = Process.Start(psi))
+            {
+                var output = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                Assert.True(p.ExitCode == 0, file + " " + args + ": " + p.StandardError.ReadToEnd());
+                return output;
+            }
+        }
+
+        public static string B(string s) => Convert.ToBase64String(Encoding.UTF8.GetBytes(s));
+        public static string D(string s) => Encoding.UTF8.GetString(Convert.FromBase64String(s));
+        public static string File64(string name) => Convert.ToBase64String(File.ReadAllBytes(Path.Combine(Pki, name)));
+        public static X509Certificate2 Cert(string name) => new X509Certificate2(Path.Combine(Pki, name));
+
+        /// <summary>
+        /// POST proc=NAME&amp;a=...&amp;b=... и ответ как есть.
+        /// </summary>
+        public static string Post(string proc, params string[] values)
+        {
+            var body = new StringBuilder("proc=" + proc);
+            for (var i = 0; i < values.Length; i++)
+                body.Append("&" + (char)('a' + i) + "=" + values[i]);
+            using (var client = new WebClient { Encoding = Encoding.UTF8 })
+                return client.UploadString(Url, body.ToString());
+        }
+
+        /// <summary>
+        /// Ответ, раскодированный из Base64.
+        /// </summary>
+        public static string Call(string proc, params string[] values) => D(Post(proc, values));
+
+        public static string NewContainer() => Post("CreateContainer");
+
+        /// <summary>
+        /// Отвечает на окно с заголовком title на дисплее Xvfb: набирает текст и выполняет команды xdotool (%w — окно).
+        /// </summary>
+        public static Task Answer(string title, string text, params string[] keys)
+        {
+            return Task.Run(() =>
+            {
+                var window = WaitWindow(title);
+                Thread.Sleep(700);
+                Run("xdotool", "windowfocus " + window);
+                if (text != null)
+                    Run("xdotool", "type --delay 10 \"" + text + "\"");
+                foreach (var key in keys)
+                    Run("xdotool", key.Replace("%w", window));
+            });
+        }
+
+        /// <summary>
+        /// Ждёт видимое окно с заголовком title (xdotool не сравнивает кириллицу в --name, поэтому сравнение здесь).
+        /// </summary>
+        private static string WaitWindow(string title)
+        {
+            for (var i = 0; i < 100; i++)
+            {
+                var list = Run("bash", "-c \"xdotool search --onlyvisible --name . | while read w; do echo $w $(xdotool getwindowname $w); done\"");
+                foreach (var line in list.Split('\n'))
+                {
+                    if (line.EndsWith(" " + title))
+                        return line.Split(' ')[0];
+                }
+                Thread.Sleep(300);
+            }
+            throw new TimeoutException(title);
+        }
+
+        public static Task AnswerFile(string title, string path) => Answer(title, path, "key Return");
+
+        /// <summary>
+        /// Ждёт ответа программы на вызов, пока на окна отвечает answer.
+        /// </summary>
+        public static string WithDialog(Task answer, Func<string> call)
+        {
+            var result = call();
+            Assert.True(answer.Wait(30000));
+            return result;
+        }
+    }
+
+    [CollectionDefinition("host")]
+    public class HostCollection : ICollectionFixture<Host>
+    {
+    }
+}
