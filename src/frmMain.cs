@@ -898,6 +898,12 @@ namespace ZALREREN
             {
                 System.Diagnostics.Process process = new System.Diagnostics.Process();
                 process.StartInfo.FileName = "zalreren_help.pdf";
+                if (Environment.OSVersion.Platform == PlatformID.Unix)
+                {
+                    // Mono не открывает документ по имени файла: справку открывает средство системы
+                    process.StartInfo.FileName = "xdg-open";
+                    process.StartInfo.Arguments = "zalreren_help.pdf";
+                }
                 process.Start();
             }
             catch (Exception er)

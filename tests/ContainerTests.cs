@@ -25,10 +25,8 @@ namespace ZALREREN.Tests
         [Fact]
         public void GetAndHelloAnswer()
         {
-            using (var client = new WebClient())
-                Assert.Equal("ZALREREN is working.", client.DownloadString(Url));
-            using (var client = new WebClient())
-                Assert.Equal("hello from zenrivik", client.UploadString(Url, "hello"));
+            Assert.Equal("ZALREREN is working.", Send(null));
+            Assert.Equal("hello from zenrivik", Send("hello"));
         }
 
         [Fact]
@@ -319,7 +317,7 @@ namespace ZALREREN.Tests
             var items = icon.ContextMenu.MenuItems;
             Assert.Equal(new[] { "&О программе", "&Справка", "&Выход" }, new[] { items[0].Text, items[1].Text, items[2].Text });
 
-            var about = Answer("ZALREREN", null, "key Return");
+            var about = Answer("OK", null, "mousemove --window %w 10 10 click 1");
             form.Invoke(new Action(() => items[0].PerformClick()));
             Assert.True(about.Wait(30000));
 
@@ -340,8 +338,7 @@ namespace ZALREREN.Tests
             Assert.Contains("zalreren_help.pdf", File.ReadAllText(opened));
 
             form.Invoke(new Action(() => items[2].PerformClick()));
-            using (var client = new WebClient())
-                Assert.Throws<WebException>(() => client.DownloadString(Url));
+            Assert.Throws<WebException>(() => Send(null));
             host.Start();
         }
     }

@@ -88,8 +88,26 @@ namespace ZALREREN.Tests
             var body = new StringBuilder("proc=" + proc);
             for (var i = 0; i < values.Length; i++)
                 body.Append("&" + (char)('a' + i) + "=" + values[i]);
-            using (var client = new WebClient { Encoding = Encoding.UTF8 })
-                return client.UploadString(Url, body.ToString());
+            return Send(body.ToString());
+        }
+
+        /// <summary>
+        /// Запрос к программе без повторного использования соединения (body == null — GET).
+        /// </summary>
+        public static string Send(string body)
+        {
+            var request = (HttpWebRequest)WebRequest.Create(Url);
+            request.KeepAlive = false;
+            if (body != null)
+            {
+                request.Method = "POST";
+                var data = Encoding.UTF8.GetBytes(body);
+                using (var stream = request.GetRequestStream())
+                    stream.Write(data, 0, data.Length);
+            }
+            using (var response = request.GetResponse())
+            using (var reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
+                return reader.ReadToEnd();
         }
 
         /// <summary>

@@ -50,10 +50,11 @@ done
 openssl req -x509 -newkey rsa:2048 -nodes -keyout self.key -out self.pem -days 30 -subj "/CN=ZALREREN Stranger" 2>/dev/null
 openssl x509 -in self.pem -outform DER -out self.crt
 openssl pkcs12 -export -in self.pem -inkey self.key -out self.pfx -passout pass:$pass -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1
-# Прежний тестовый УЦ с тем же именем убирается из хранилища Mono, иначе цепочка строится через него.
+# Прежний тестовый УЦ с тем же именем убирается из хранилищ Mono (обычного и BTLS), иначе проверка идёт по нему.
 for f in /usr/share/.mono/certs/Trust/*; do
   openssl x509 -inform DER -in "$f" -noout -subject 2>/dev/null | grep -q "ZALREREN Test CA" && rm -f "$f"
 done
+rm -f /usr/share/.mono/new-certs/Trust/"$(openssl x509 -in ca.crt -noout -subject_hash)".*
 cp ca.crt /usr/local/share/ca-certificates/zalreren-test-ca.crt && update-ca-certificates >/dev/null 2>&1
 rm -rf ~/.config/.mono/certs
 certmgr -add -c Trust ca.crt >/dev/null
