@@ -15,13 +15,6 @@ namespace ZALREREN.Tests
     [Collection("host")]
     public class ContainerTests
     {
-        private readonly Host host;
-
-        public ContainerTests(Host host)
-        {
-            this.host = host;
-        }
-
         [Fact]
         public void GetAndHelloAnswer()
         {
@@ -306,6 +299,23 @@ namespace ZALREREN.Tests
             var path = Path.Combine(Pki, "user.crt");
             Assert.Equal(path, WithDialog(AnswerFile("Выбор файла", path), () => Call("ShowDialog", B(dlg))));
         }
+    }
+}
+
+namespace ZALREREN.Tests
+{
+    /// <summary>
+    /// Меню значка в лотке: «О программе», «Справка» и «Выход» (последним, служба останавливается).
+    /// </summary>
+    [Collection("tray")]
+    public class TrayTests
+    {
+        private readonly Host host;
+
+        public TrayTests(Host host)
+        {
+            this.host = host;
+        }
 
         [Fact]
         public void TrayMenuAboutHelpAndExit()
@@ -339,7 +349,6 @@ namespace ZALREREN.Tests
 
             form.Invoke(new Action(() => items[2].PerformClick()));
             Assert.Throws<WebException>(() => Send(null));
-            host.Start();
         }
     }
 }

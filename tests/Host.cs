@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
@@ -9,58 +11,66 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
+using Xunit.Abstractions;
 using ZALREREN;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestCollectionOrderer("ZALREREN.Tests.TrayLast", "ZALREREN.Tests")]
 
 namespace ZALREREN.Tests
 {
     /// <summary>
     /// Настоящая программа: тестовая PKI, служба TSA на свободном порту и frmMain на http://localhost:57336/.
     /// </summary>
-    public sealed class Host : IDisposable
+    public sealed class Host
     {
         public const string Password = "Secret1";
         public const string Url = "http://localhost:57336/";
         public const string Store = "<root><StoreLocation>CurrentUser</StoreLocation><StoreName>My</StoreName><Flag>0</Flag><Multy>0</Multy></root>";
         public static readonly string Pki = Path.Combine(Path.GetTempPath(), "zalreren-pki");
-        public readonly string TsaUrl;
-        private readonly HttpListener tsa;
-        public frmMain Form;
+        private static readonly object sync = new object();
+        private static string tsaUrl;
+        private static frmMain form;
 
+        public string TsaUrl => tsaUrl;
+        public frmMain Form => form;
+
+        /// <summary>
+        /// Одна программа на все наборы тестов: создаётся при первом наборе.
+        /// </summary>
         public Host()
         {
-            Program.Startup();
-            Run("bash", "pki.sh \"" + Pki + "\" " + Password);
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            TsaUrl = "http://localhost:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
-            probe.Stop();
-            tsa = TsaServer.Program.Start(TsaUrl);
-            Start();
+            lock (sync)
+            {
+                if (form != null)
+                    return;
+                Program.Startup();
+                Run("bash", "pki.sh \"" + Pki + "\" " + Password);
+                var probe = new TcpListener(IPAddress.Loopback, 0);
+                probe.Start();
+                tsaUrl = "http://localhost:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+                probe.Stop();
+                TsaServer.Program.Start(tsaUrl);
+                Start();
+            }
         }
 
         /// <summary>
-        /// Запускает frmMain так же, как Program.Main, и ждёт, пока служба ответит.
+        /// Запускает frmMain так же, как Program.Main, и ждёт его загрузки (служба уже слушает).
         /// </summary>
-        public void Start()
+        private static void Start()
         {
             var ready = new ManualResetEventSlim();
             var ui = new Thread(() =>
             {
-                Form = new frmMain();
-                Form.Load += (s, e) => ready.Set();
-                Application.Run(Form);
+                form = new frmMain();
+                form.Load += (s, e) => ready.Set();
+                Application.Run(form);
             });
             ui.SetApartmentState(ApartmentState.STA);
             ui.IsBackground = true;
             ui.Start();
             Assert.True(ready.Wait(60000));
-        }
-
-        public void Dispose()
-        {
-            tsa.Stop();
         }
 
         public static string Run(string file, string args)
@@ -155,6 +165,12 @@ namespace ZALREREN.Tests
         public static Task AnswerFile(string title, string path) => Answer(title, path, "key Return");
 
         /// <summary>
+        /// Выбор файла .pfx из тестовой PKI и ввод пароля к нему.
+        /// </summary>
+        public static Task AnswerPfx(string file) =>
+            AnswerFile("Выбрать файл сертификата", Path.Combine(Pki, file)).ContinueWith(t => Answer("Пароль", Password, "key Return").Wait());
+
+        /// <summary>
         /// Ждёт ответа программы на вызов, пока на окна отвечает answer.
         /// </summary>
         public static string WithDialog(Task answer, Func<string> call)
@@ -168,5 +184,19 @@ namespace ZALREREN.Tests
     [CollectionDefinition("host")]
     public class HostCollection : ICollectionFixture<Host>
     {
+    }
+
+    /// <summary>
+    /// Набор с выходом из программы: идёт последним.
+    /// </summary>
+    [CollectionDefinition("tray")]
+    public class TrayCollection : ICollectionFixture<Host>
+    {
+    }
+
+    public class TrayLast : ITestCollectionOrderer
+    {
+        public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> collections) =>
+            collections.OrderBy(c => c.DisplayName == "tray");
     }
 }

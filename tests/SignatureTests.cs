@@ -66,8 +66,7 @@ namespace ZALREREN.Tests
         public void SignWithPfxFileAndPasswordDialogs()
         {
             var c = NewContainer();
-            var answer = AnswerFile("Выбрать файл сертификата", Path.Combine(Pki, "user.pfx"))
-                .ContinueWith(t => Answer("Пароль", Password, "key Return").Wait());
+            var answer = AnswerPfx("user.pfx");
             var sig = WithDialog(answer, () => Post("SignDocument", c, "1"));
             Assert.Equal("Valid", Call("ValidateSignature", c, sig));
         }
@@ -136,8 +135,7 @@ namespace ZALREREN.Tests
         public void CounterSignWithPfxFileDialog()
         {
             var (c, sig) = Signed();
-            var answer = AnswerFile("Выбрать файл сертификата", Path.Combine(Pki, "other.pfx"))
-                .ContinueWith(t => Answer("Пароль", Password, "key Return").Wait());
+            var answer = AnswerPfx("other.pfx");
             Assert.Equal(sig, WithDialog(answer, () => Post("SignSignature", c, sig, "1")));
             Assert.Contains("CN=ZALREREN Test other", Call("SignatureInfo", c, sig));
         }
@@ -161,8 +159,7 @@ namespace ZALREREN.Tests
         public void RemoveSignatureWithPfxFileDialog()
         {
             var (c, sig) = Signed();
-            var answer = AnswerFile("Выбрать файл сертификата", Path.Combine(Pki, "user.pfx"))
-                .ContinueWith(t => Answer("Пароль", Password, "key Return").Wait());
+            var answer = AnswerPfx("user.pfx");
             Assert.Equal("OK", WithDialog(answer, () => Call("RemoveSignature", c, sig, "1")));
             Assert.Equal("0", Call("GetSigCount", c));
         }
