@@ -1415,7 +1415,7 @@ namespace ZALREREN
 
                 var cnt = cs.GetCnt(cntName);
 
-                var ftbinl = ConvertFromBase64String(docData64).Length;
+                var ftbinl = Convert.FromBase64String(docData64).Length;
                 if (cnt.InnerData.Length + ftbinl > 10240000)
                     return FormatErrorMessage("При добавлении этого документа общий размер контейнера превысит допустимое значение.\nРазмер контейнера должен быть не более 10 Мб.");
 
@@ -3551,6 +3551,7 @@ namespace ZALREREN
                 xDoc.PreserveWhitespace = true;
                 xDoc.LoadXml(cnt.InnerData);
 
+                var decrypted = false;
                 foreach (XmlNode child in xDoc.GetElementsByTagName("KeyInfo")[0].ChildNodes)
                 {
                     if (child.Name == "EncryptedKey")
@@ -3564,7 +3565,8 @@ namespace ZALREREN
 
                         if (collection.Count == 0)
                         {
-                            return FormatErrorMessage("Сертификат для расшифрования документа не найден.");
+                            // сертификата этого получателя нет, пробуем следующего
+                            continue;
                         }
                         else if (collection.Count > 0)
                         {
@@ -3588,11 +3590,14 @@ namespace ZALREREN
                                 eXml.AddKeyNameMapping(serial, key);
                                 eXml.Recipient = serial;
                                 eXml.DecryptDocument();
+                                decrypted = true;
                                 break;
                             }
                         }
                     }
                 }
+                if (!decrypted)
+                    return FormatErrorMessage("Сертификат для расшифрования документа не найден.");
 
                 var preOuterXml = "";
                 if (xDoc.OuterXml.Contains("<?xml") || xDoc.OuterXml.Contains("<!--?xml"))
@@ -3689,6 +3694,7 @@ namespace ZALREREN
                     xDoc.PreserveWhitespace = true;
                     xDoc.LoadXml(cnt.InnerData);
 
+                    var decrypted = false;
                     foreach (XmlNode child in xDoc.GetElementsByTagName("KeyInfo")[0].ChildNodes)
                     {
                         if (child.Name == "EncryptedKey")
@@ -3696,10 +3702,11 @@ namespace ZALREREN
                             var recipient = child.Attributes.GetNamedItem("Recipient").Value;
                             if (recipient != cert.SerialNumber)
                             {
-                                return FormatErrorMessage("Сертификат для расшифрования документа не подходит.");
+                                // ключ зашифрован для другого получателя, пробуем следующий
+                                continue;
                             }
 
-                            var key = (RSACryptoServiceProvider)RSACertificateExtensions.GetRSAPrivateKey(cert);
+                            var key = RSACertificateExtensions.GetRSAPrivateKey(cert);
 
                             var serial = cert.SerialNumber;
 
@@ -3707,9 +3714,12 @@ namespace ZALREREN
                             eXml.AddKeyNameMapping(serial, key);
                             eXml.Recipient = serial;
                             eXml.DecryptDocument();
+                            decrypted = true;
                             break;
                         }
                     }
+                    if (!decrypted)
+                        return FormatErrorMessage("Сертификат для расшифрования документа не подходит.");
                     var preOuterXml = "";
                     if (xDoc.OuterXml.Contains("<?xml") || xDoc.OuterXml.Contains("<!--?xml"))
                         preOuterXml = xDoc.OuterXml;
@@ -3975,9 +3985,15 @@ namespace ZALREREN
                                     else if (Path.GetExtension(docName) == ".docx" || Path.GetExtension(docName) == ".xlsx")
                                     {
                                         var pack = Package.Open(fileSave);
-                                        var pdsm = new PackageDigitalSignatureManager(pack);
-                                        result = pdsm.Signatures.Count.ToString();
-                                        pack.Close();
+                                        try
+                                        {
+                                            var pdsm = new PackageDigitalSignatureManager(pack);
+                                            result = pdsm.Signatures.Count.ToString();
+                                        }
+                                        finally
+                                        {
+                                            pack.Close();
+                                        }
                                     }
                                     else if (Path.GetExtension(docName) == ".xml")
                                     {
@@ -4049,7 +4065,7 @@ namespace ZALREREN
                         if (data.GetElementsByTagName("applications")[0].ChildNodes[i].NodeType != XmlNodeType.Whitespace)
                         {
                             var child = data.GetElementsByTagName("applications")[0].ChildNodes[i] as XmlElement;
-                            list += "<doc name='" + child.GetElementsByTagName("a")[0].Attributes.GetNamedItem("download")?.InnerText + "' size='" + child.GetElementsByTagName("a")[0].Attributes.GetNamedItem("size")?.InnerText + "' />";
+                            list += "<doc name='" + System.Security.SecurityElement.Escape(child.GetElementsByTagName("a")[0].Attributes.GetNamedItem("download")?.InnerText) + "' size='" + child.GetElementsByTagName("a")[0].Attributes.GetNamedItem("size")?.InnerText + "' />";
                         }
                     }
                     list += "</docs>";
@@ -4116,7 +4132,7 @@ namespace ZALREREN
                             + "' timestamp='" + ((doc.XadesSignature.XadesObject.QualifyingProperties.UnsignedProperties.UnsignedSignatureProperties.SignatureTimeStampCollection.Count > 0) ? 
                                         doc.XadesSignature.XadesObject.QualifyingProperties.UnsignedProperties.UnsignedSignatureProperties.SignatureTimeStampCollection[0].EncapsulatedTimeStamp.GetXml().InnerText : "") 
                             + "' hash_algo='" + Hash 
-                            + "' hash_algo_oid='" + CryptoConfig.MapNameToOID("SHA") 
+                            + "' hash_algo_oid='" + CryptoConfig.MapNameToOID(Hash.Substring(Hash.LastIndexOf('#') + 1)) 
                             + "' sig_algo='" + ((SignedXml)doc.XadesSignature).SignedInfo.SignatureMethod 
                             + "' sig_algo_oid='" + CryptoConfig.MapNameToOID("RSA") 
                             + "' cert='" + Convert.ToBase64String(doc.XadesSignature.GetSigningCertificate().GetRawCertData()) + "' />";
@@ -4216,18 +4232,24 @@ namespace ZALREREN
                                     else if (Path.GetExtension(docName) == ".docx" || Path.GetExtension(docName) == ".xlsx")
                                     {
                                         var pack = Package.Open(fileSave);
-                                        var pdsm = new PackageDigitalSignatureManager(pack);
-
-                                        if (pdsm.Signatures.Count > 0)
+                                        try
                                         {
-                                            response = "<root>";
-                                            foreach (var sig in pdsm.Signatures)
+                                            var pdsm = new PackageDigitalSignatureManager(pack);
+
+                                            if (pdsm.Signatures.Count > 0)
                                             {
-                                                response += "<signer>" + sig.Signer.Subject + "</signer>";
+                                                response = "<root>";
+                                                foreach (var sig in pdsm.Signatures)
+                                                {
+                                                    response += "<signer>" + sig.Signer.Subject + "</signer>";
+                                                }
+                                                response += "</root>";
                                             }
-                                            response += "</root>";
                                         }
-                                        pack.Close();
+                                        finally
+                                        {
+                                            pack.Close();
+                                        }
                                         result = ConvertToBase64String(response);
                                     }
                                     else if (Path.GetExtension(docName) == ".xml")
@@ -4458,7 +4480,7 @@ namespace ZALREREN
                                     .Find(X509FindType.FindByTimeValid, DateTime.Now, true)
                                     .Find(X509FindType.FindByKeyUsage, X509KeyUsageFlags.DataEncipherment | X509KeyUsageFlags.NonRepudiation | X509KeyUsageFlags.DigitalSignature, true)
                                     .Cast<X509Certificate2>()
-                                    .OrderByDescending(c => c.Extensions[4].Oid.Value)
+                                    .OrderByDescending(c => c.Extensions.Count > 4 ? c.Extensions[4].Oid.Value : "")
                                     .ThenByDescending(c => c.GetNameInfo(X509NameType.SimpleName, false))
                                     .ToArray()), "Выбор сертификата", "Выберите сертификат", selectFlags);
 
@@ -4611,13 +4633,13 @@ namespace ZALREREN
 
                                     result = "<root>";
                                     result = result + "<timestamp serial_number='" + BytesToHexString(stTST.SerialNumber) + "' ";
-                                    result = result + "created='" + string.Format("{0:dd.MM.yyyy HH':'mm':'ss 'GMT'}", stTST.Time.ToLocalTime()) + "' ";
+                                    result = result + "created='" + string.Format("{0:dd.MM.yyyy HH':'mm':'ss 'GMT'}", stTST.Time.ToUniversalTime()) + "' ";
                                     result = result + "data_hash='" + BytesToHexString(stTST.HashedMessage) + "'>";
                                     result = result + "<TSA issuer_name='" + stTST.TsaInformation.TsaCertIssuerName.Name + "' ";
                                     result = result + "issuer_serial='" + BytesToHexString(stTST.TsaInformation.TsaCertSerialNumber) + "' ";
                                     result = result + "tsa_name='" + stTST.TsaInformation.TsaCert.Subject + "' ";
-                                    result = result + "tsa_from_date='" + string.Format("{0:dd.MM.yyyy HH':'mm':'ss 'GMT'}", stTST.TsaInformation.TsaCert.NotBefore.ToLocalTime()) + "' ";
-                                    result = result + "tsa_to_date='" + string.Format("{0:dd.MM.yyyy HH':'mm':'ss 'GMT'}", stTST.TsaInformation.TsaCert.NotAfter.ToLocalTime()) + "'/></timestamp></root>";
+                                    result = result + "tsa_from_date='" + string.Format("{0:dd.MM.yyyy HH':'mm':'ss 'GMT'}", stTST.TsaInformation.TsaCert.NotBefore.ToUniversalTime()) + "' ";
+                                    result = result + "tsa_to_date='" + string.Format("{0:dd.MM.yyyy HH':'mm':'ss 'GMT'}", stTST.TsaInformation.TsaCert.NotAfter.ToUniversalTime()) + "'/></timestamp></root>";
                                     break;
                                 }
                             }
@@ -4953,9 +4975,9 @@ namespace ZALREREN
                                 result = result + "<signature><id>" + ((SignedXml)doc.XadesSignature).Signature.Id 
                                     + "</id><sign_type>" + (doc.XadesSignature.XadesObject.Id.Contains("CounterSignature") ? "1" : "0")
                                     + "</sign_type><sign_value>" + Base64ToHex(Convert.ToBase64String(((SignedXml)doc.XadesSignature).SignatureValue))
-                                    + "</sign_value><hasstamp>" + (String.IsNullOrEmpty(String.Format("{0}", doc.XadesSignature.XadesObject.QualifyingProperties.SignedProperties.SignedSignatureProperties.SigningTime)) ? "false" : "true") 
+                                    + "</sign_value><hasstamp>" + (doc.XadesSignature.XadesObject.QualifyingProperties.UnsignedProperties.UnsignedSignatureProperties.SignatureTimeStampCollection.Count == 0 ? "false" : "true") 
                                     + "</hasstamp><hash_algo>" + Hash 
-                                    + "</hash_algo><hash_algo_oid>" + CryptoConfig.MapNameToOID("SHA") 
+                                    + "</hash_algo><hash_algo_oid>" + CryptoConfig.MapNameToOID(Hash.Substring(Hash.LastIndexOf('#') + 1)) 
                                     + "</hash_algo_oid><sig_algo>" + ((SignedXml)doc.XadesSignature).SignedInfo.SignatureMethod 
                                     + "</sig_algo><sig_algo_oid>" + CryptoConfig.MapNameToOID("RSA") 
                                     + "</sig_algo_oid><certificate><version>" + (cert.Version).ToString() 
@@ -5607,10 +5629,9 @@ namespace ZALREREN
             var result = "";
             if (!string.IsNullOrEmpty(source))
             {
-                source = NormalizeHTML2(source);
                 try
                 {
-                    result = source;
+                    result = NormalizeHTML2(source);
                 }
                 catch
                 {

@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Security;
 using System.Windows.Forms;
 using System.Net;
@@ -16,8 +17,13 @@ namespace ZALREREN
     {
         HttpListener listener;
         Thread listenThread1;
-        string openFile = "";
-        bool dialogResult = false;
+        // Ответ окна у каждого запроса свой: запросы выполняются в разных потоках
+        [ThreadStatic]
+        static string openFile = "";
+        [ThreadStatic]
+        static bool dialogResult = false;
+        // Адреса (Origin) веб-страниц организации, которым разрешено обращаться к сервису (ZALREREN.exe.config)
+        static readonly string[] allowedOrigins = (ConfigurationManager.AppSettings["AllowedOrigins"] ?? "").Split(new[] { ' ', ';', ',' }, StringSplitOptions.RemoveEmptyEntries);
         string saveDocPath;
 
         private delegate DialogResult ShowFolderBrowserDialogInvoker();
@@ -141,7 +147,13 @@ namespace ZALREREN
                 HttpListenerResponse response = context.Response;
                 var output = response.OutputStream;
                 string responseString = "";
-                if (request.HttpMethod == "POST")
+                var origin = request.Headers["Origin"];
+                if (origin != null && Array.IndexOf(allowedOrigins, origin) < 0)
+                {
+                    // Страница чужого сайта: запрос не выполняется
+                    response.StatusCode = 403;
+                }
+                else if (request.HttpMethod == "POST")
                 {
                     try
                     {
@@ -685,6 +697,9 @@ namespace ZALREREN
 
         private void backgroundWorker_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)
         {
+            // Ответ прежнего окна не переходит к этому
+            openFile = "";
+            dialogResult = false;
             ZalreRen.dlgOptions options = ZalreRen.Xml2Struct(ZalreRen.ConvertFromBase64String(sender.ToString()));
             try
             {
@@ -877,6 +892,7 @@ namespace ZALREREN
                 mnu.MenuItems.Add(menuitem1);
                 mnu.MenuItems.Add(menuitem2);
                 mnu.MenuItems.Add(menuitem3);
+                notifyIcon.ContextMenu?.Dispose();
                 notifyIcon.ContextMenu = mnu;
 
             }

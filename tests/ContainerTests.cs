@@ -20,6 +20,8 @@ namespace ZALREREN.Tests
         {
             Assert.Equal("ZALREREN is working.", Send(null));
             Assert.Equal("hello from zenrivik", Send("hello"));
+            var refused = Assert.Throws<WebException>(() => Send("proc=CreateContainer", "http://other.example"));
+            Assert.Equal(HttpStatusCode.Forbidden, ((HttpWebResponse)refused.Response).StatusCode);
         }
 
         [Fact]
@@ -241,6 +243,12 @@ namespace ZALREREN.Tests
             Assert.Equal("OK", Call("DecryptContainer", c, File64("user.pfx"), B(Password)));
             Assert.Equal("False", Call("IsEncrypted", c));
             Assert.Equal("тайна", Call("GetRawData", c));
+            // Получателей двое: подходит ключ любого из них, и из .pfx, и из хранилища
+            Assert.Equal("OK", Call("EncryptContainer", c, "2", B("<root><cert data='" + File64("user.crt") + "'/><cert data='" + File64("other.crt") + "'/></root>")));
+            Assert.Equal("OK", Call("DecryptContainer", c, File64("other.pfx"), B(Password)));
+            Assert.Equal("OK", Call("EncryptContainer", c, "2", B("<root><cert data='" + File64("other.crt") + "'/><cert data='" + File64("user.crt") + "'/></root>")));
+            Assert.Equal("OK", Call("DecryptContainer", c));
+            Assert.Equal("тайна", Call("GetRawData", c));
         }
 
         [Fact]
@@ -268,6 +276,7 @@ namespace ZALREREN.Tests
         public void CertificateFromStoreAndFromFile()
         {
             Assert.Equal(File64("user.crt"), Post("GetCertificate", "0", B(Store)));
+            Assert.Equal(File64("few.crt"), Post("GetCertificate", "0", B(Store.Replace(">My<", ">AddressBook<"))));
             var answer = AnswerFile("Выбрать файл сертификата", Path.Combine(Pki, "other.crt"));
             Assert.Equal(File64("other.crt"), WithDialog(answer, () => Post("GetCertificate", "1")));
         }
@@ -298,6 +307,9 @@ namespace ZALREREN.Tests
             var dlg = ZalreRen.DlgStruct2Xml(new ZalreRen.dlgOptions("OpenFileDialog", "Выбор файла", "Все файлы|*.*", 0, "", false, true, true, true, "", "", false));
             var path = Path.Combine(Pki, "user.crt");
             Assert.Equal(path, WithDialog(AnswerFile("Выбор файла", path), () => Call("ShowDialog", B(dlg))));
+            // Окно сообщения не отвечает путём, выбранным в прежнем окне
+            var message = ZalreRen.DlgStruct2Xml(new ZalreRen.dlgOptions("MessageDialog", "Сообщение", "Текст", 0, "", false, true, true, true, "", "", false));
+            Assert.Equal("", WithDialog(Answer("Сообщение", null, "key Return"), () => Call("ShowDialog", B(message))));
         }
     }
 }

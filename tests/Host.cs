@@ -102,12 +102,14 @@ namespace ZALREREN.Tests
         }
 
         /// <summary>
-        /// Запрос к программе без повторного использования соединения (body == null — GET).
+        /// Запрос к программе без повторного использования соединения (body == null — GET), со страницы origin.
         /// </summary>
-        public static string Send(string body)
+        public static string Send(string body, string origin = null)
         {
             var request = (HttpWebRequest)WebRequest.Create(Url);
             request.KeepAlive = false;
+            if (origin != null)
+                request.Headers["Origin"] = origin;
             if (body != null)
             {
                 request.Method = "POST";

@@ -28,6 +28,8 @@ authorityKeyIdentifier = keyid:always
 basicConstraints = critical,CA:true
 keyUsage = critical,keyCertSign,cRLSign
 subjectKeyIdentifier = hash
+[few_ext]
+keyUsage = critical,digitalSignature,nonRepudiation,dataEncipherment
 [user_ext]
 basicConstraints = CA:false
 keyUsage = critical,digitalSignature,nonRepudiation,keyEncipherment,dataEncipherment
@@ -40,9 +42,10 @@ openssl req -x509 -newkey rsa:2048 -nodes -keyout ca.key -out ca.crt -days 365 -
   -config ca.cnf -extensions ca_ext 2>/dev/null
 openssl ca -batch -config ca.cnf -gencrl -keyfile ca.key -cert ca.crt -out ca.crl.pem 2>/dev/null
 openssl crl -in ca.crl.pem -outform DER -out ca.crl
-for who in user other; do
+for who in user other few; do
   openssl req -newkey rsa:2048 -nodes -keyout $who.key -out $who.csr -subj "/CN=ZALREREN Test $who" 2>/dev/null
-  openssl ca -batch -config ca.cnf -keyfile ca.key -cert ca.crt -in $who.csr -out $who.pem -extensions user_ext 2>/dev/null
+  ext=user_ext; [ $who = few ] && ext=few_ext
+  openssl ca -batch -config ca.cnf -keyfile ca.key -cert ca.crt -in $who.csr -out $who.pem -extensions $ext 2>/dev/null
   openssl x509 -in $who.pem -outform DER -out $who.crt
   openssl pkcs12 -export -in $who.pem -inkey $who.key -out $who.pfx -passout pass:$pass \
     -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1
@@ -60,4 +63,6 @@ rm -rf ~/.config/.mono/certs
 certmgr -add -c Trust ca.crt >/dev/null
 certmgr -add -crl CA ca.crl >/dev/null
 certmgr -add -c My user.crt >/dev/null
+# сертификат всего с тремя расширениями — в отдельном хранилище
+certmgr -add -c AddressBook few.crt >/dev/null
 certmgr -importKey -c -p "$pass" My user.pfx >/dev/null
