@@ -428,26 +428,26 @@ namespace ZALREREN
                                 }
                                 else if (inputMessage.Split('&')[2].Substring(inputMessage.Split('&')[2].Split('=')[0].Length + 1).Trim() == "2")
                                 {
-                                    string tdP = null;
-                                    string tdCN = null;
+                                    string certPass64 = null;
+                                    string tsaService64 = null;
                                     if (!(string.IsNullOrEmpty(inputMessage.Split('&')[4].Substring(inputMessage.Split('&')[4].Split('=')[0].Length + 1))))
                                     {
-                                        tdP = inputMessage.Split('&')[4].Substring(inputMessage.Split('&')[4].Split('=')[0].Length + 1);
+                                        certPass64 = inputMessage.Split('&')[4].Substring(inputMessage.Split('&')[4].Split('=')[0].Length + 1);
                                     }
                                     if (!(string.IsNullOrEmpty(inputMessage.Split('&')[5].Substring(inputMessage.Split('&')[5].Split('=')[0].Length + 1))))
                                     {
-                                        tdCN = inputMessage.Split('&')[5].Substring(inputMessage.Split('&')[5].Split('=')[0].Length + 1);
+                                        tsaService64 = inputMessage.Split('&')[5].Substring(inputMessage.Split('&')[5].Split('=')[0].Length + 1);
                                     }
-                                    returnStr = ZalreRen.SignDocument2(inputMessage.Split('&')[1].Substring(inputMessage.Split('&')[1].Split('=')[0].Length + 1), inputMessage.Split('&')[3].Substring(inputMessage.Split('&')[3].Split('=')[0].Length + 1), tdP, tdCN);
+                                    returnStr = ZalreRen.SignDocument2(inputMessage.Split('&')[1].Substring(inputMessage.Split('&')[1].Split('=')[0].Length + 1), inputMessage.Split('&')[3].Substring(inputMessage.Split('&')[3].Split('=')[0].Length + 1), certPass64, tsaService64);
                                 }
                                 else if (inputMessage.Split('&')[2].Substring(inputMessage.Split('&')[2].Split('=')[0].Length + 1).Trim() == "3")
                                 {
-                                    string tdCN = null;
+                                    string tsaService64 = null;
                                     if (!(string.IsNullOrEmpty(inputMessage.Split('&')[4].Substring(inputMessage.Split('&')[4].Split('=')[0].Length + 1))))
                                     {
-                                        tdCN = inputMessage.Split('&')[4].Substring(inputMessage.Split('&')[4].Split('=')[0].Length + 1);
+                                        tsaService64 = inputMessage.Split('&')[4].Substring(inputMessage.Split('&')[4].Split('=')[0].Length + 1);
                                     }
-                                    returnStr = ZalreRen.SignDocument3(inputMessage.Split('&')[1].Substring(inputMessage.Split('&')[1].Split('=')[0].Length + 1), inputMessage.Split('&')[3].Substring(inputMessage.Split('&')[3].Split('=')[0].Length + 1), tdCN);
+                                    returnStr = ZalreRen.SignDocument3(inputMessage.Split('&')[1].Substring(inputMessage.Split('&')[1].Split('=')[0].Length + 1), inputMessage.Split('&')[3].Substring(inputMessage.Split('&')[3].Split('=')[0].Length + 1), tsaService64);
                                 }
                                 break;
                             case "SignSignature":
@@ -490,26 +490,26 @@ namespace ZALREREN
                                 }
                                 else if (inputMessage.Split('&')[3].Substring(inputMessage.Split('&')[3].Split('=')[0].Length + 1).Trim() == "2")
                                 {
-                                    string tdP = null;
-                                    string tdCN = null;
+                                    string certPass64 = null;
+                                    string tsaService64 = null;
                                     if (!(string.IsNullOrEmpty(inputMessage.Split('&')[5].Substring(inputMessage.Split('&')[5].Split('=')[0].Length + 1))))
                                     {
-                                        tdP = inputMessage.Split('&')[5].Substring(inputMessage.Split('&')[5].Split('=')[0].Length + 1);
+                                        certPass64 = inputMessage.Split('&')[5].Substring(inputMessage.Split('&')[5].Split('=')[0].Length + 1);
                                     }
                                     if (!(string.IsNullOrEmpty(inputMessage.Split('&')[6].Substring(inputMessage.Split('&')[6].Split('=')[0].Length + 1))))
                                     {
-                                        tdCN = inputMessage.Split('&')[6].Substring(inputMessage.Split('&')[6].Split('=')[0].Length + 1);
+                                        tsaService64 = inputMessage.Split('&')[6].Substring(inputMessage.Split('&')[6].Split('=')[0].Length + 1);
                                     }
-                                    returnStr = ZalreRen.SignSignature2(inputMessage.Split('&')[1].Substring(inputMessage.Split('&')[1].Split('=')[0].Length + 1), inputMessage.Split('&')[2].Substring(inputMessage.Split('&')[2].Split('=')[0].Length + 1), inputMessage.Split('&')[4].Substring(inputMessage.Split('&')[4].Split('=')[0].Length + 1), tdP, tdCN);
+                                    returnStr = ZalreRen.SignSignature2(inputMessage.Split('&')[1].Substring(inputMessage.Split('&')[1].Split('=')[0].Length + 1), inputMessage.Split('&')[2].Substring(inputMessage.Split('&')[2].Split('=')[0].Length + 1), inputMessage.Split('&')[4].Substring(inputMessage.Split('&')[4].Split('=')[0].Length + 1), certPass64, tsaService64);
                                 }
                                 else if (inputMessage.Split('&')[3].Substring(inputMessage.Split('&')[3].Split('=')[0].Length + 1).Trim() == "3")
                                 {
-                                    string tdCN = null;
+                                    string tsaService64 = null;
                                     if (!(string.IsNullOrEmpty(inputMessage.Split('&')[5].Substring(inputMessage.Split('&')[5].Split('=')[0].Length + 1))))
                                     {
-                                        tdCN = inputMessage.Split('&')[5].Substring(inputMessage.Split('&')[5].Split('=')[0].Length + 1);
+                                        tsaService64 = inputMessage.Split('&')[5].Substring(inputMessage.Split('&')[5].Split('=')[0].Length + 1);
                                     }
-                                    returnStr = ZalreRen.SignSignature3(inputMessage.Split('&')[1].Substring(inputMessage.Split('&')[1].Split('=')[0].Length + 1), inputMessage.Split('&')[2].Substring(inputMessage.Split('&')[2].Split('=')[0].Length + 1), inputMessage.Split('&')[4].Substring(inputMessage.Split('&')[4].Split('=')[0].Length + 1), tdCN);
+                                    returnStr = ZalreRen.SignSignature3(inputMessage.Split('&')[1].Substring(inputMessage.Split('&')[1].Split('=')[0].Length + 1), inputMessage.Split('&')[2].Substring(inputMessage.Split('&')[2].Split('=')[0].Length + 1), inputMessage.Split('&')[4].Substring(inputMessage.Split('&')[4].Split('=')[0].Length + 1), tsaService64);
                                 }
                                 break;
 
@@ -539,12 +539,12 @@ namespace ZALREREN
                                 }
                                 else if (inputMessage.Split('&')[3].Substring(inputMessage.Split('&')[3].Split('=')[0].Length + 1).Trim() == "2")
                                 {
-                                    string tdCN = null;
+                                    string certPass64 = null;
                                     if (!(string.IsNullOrEmpty(inputMessage.Split('&')[5].Substring(inputMessage.Split('&')[5].Split('=')[0].Length + 1))))
                                     {
-                                        tdCN = inputMessage.Split('&')[5].Substring(inputMessage.Split('&')[5].Split('=')[0].Length + 1);
+                                        certPass64 = inputMessage.Split('&')[5].Substring(inputMessage.Split('&')[5].Split('=')[0].Length + 1);
                                     }
-                                    returnStr = ZalreRen.RemoveSignature2(inputMessage.Split('&')[1].Substring(inputMessage.Split('&')[1].Split('=')[0].Length + 1), inputMessage.Split('&')[2].Substring(inputMessage.Split('&')[2].Split('=')[0].Length + 1), inputMessage.Split('&')[4].Substring(inputMessage.Split('&')[4].Split('=')[0].Length + 1), tdCN);
+                                    returnStr = ZalreRen.RemoveSignature2(inputMessage.Split('&')[1].Substring(inputMessage.Split('&')[1].Split('=')[0].Length + 1), inputMessage.Split('&')[2].Substring(inputMessage.Split('&')[2].Split('=')[0].Length + 1), inputMessage.Split('&')[4].Substring(inputMessage.Split('&')[4].Split('=')[0].Length + 1), certPass64);
                                 }
                                 break;
 
