@@ -1317,7 +1317,7 @@ namespace ZALREREN
                 var cnt = cs.GetCnt(cntName);
 
                 var fileInfo = new FileInfo(docPath);
-                if ((long)(cnt.InnerData.Length + fileInfo.Length) > (long)10240000)
+                if (cnt.InnerData.Length + fileInfo.Length > 10240000)
                     return FormatErrorMessage("При добавлении этого документа общий размер контейнера превысит допустимое значение.\nРазмер контейнера должен быть не более 10 Мб.");
 
                 var ftbin = File.ReadAllBytes(docPath);
