@@ -1322,8 +1322,6 @@ namespace ZALREREN
 
                 var ftbin = File.ReadAllBytes(docPath);
 
-                var b64EDoc = Convert.ToBase64String(ftbin);
-
                 var xDoc = new XmlDocument();
                 xDoc.PreserveWhitespace = true;
                 xDoc.LoadXml(cnt.InnerData);
@@ -1514,12 +1512,9 @@ namespace ZALREREN
 
                 if (xDoc.GetElementsByTagName("applications")[0]?.ChildNodes.Count > 0)
                 {
-                    var nsmgr = new XmlNamespaceManager(xDoc.NameTable);
-                    nsmgr.AddNamespace("xn", "http://www.w3.org/1999/xhtml");
                     for (int i = 0; i < xDoc.GetElementsByTagName("applications")[0].ChildNodes.Count; i++)
                     {
                         var root = xDoc.GetElementsByTagName("applications")[0];
-                        var child = root.ChildNodes[i];
 
                         var node = root.ChildNodes[i].ChildNodes[0];
                         if (node.NodeType != XmlNodeType.Whitespace)
@@ -1578,8 +1573,6 @@ namespace ZALREREN
 
                 if (xDoc.GetElementsByTagName("applications")[0]?.ChildNodes.Count > 0)
                 {
-                    var nsmgr = new XmlNamespaceManager(xDoc.NameTable);
-                    nsmgr.AddNamespace("xn", "http://www.w3.org/1999/xhtml");
                     for (int i = 0; i < xDoc.GetElementsByTagName("applications")[0].ChildNodes.Count; i++)
                     {
                         var root = xDoc.GetElementsByTagName("applications")[0];
@@ -3352,7 +3345,6 @@ namespace ZALREREN
                 var selectFlags = (X509SelectionFlag)multy;
 
                 store.Open(storeFlags);
-                var tmpStore = store.Certificates;
                 var filtered_certs = new X509Certificate2Collection();
                 var tmp_store = new X509Certificate2Collection(store.Certificates
                                     .Find(X509FindType.FindByTimeValid, DateTime.Now, true)
@@ -3961,12 +3953,9 @@ namespace ZALREREN
 
                     if (doc.GetElementsByTagName("applications")[0]?.ChildNodes.Count > 0)
                     {
-                        var nsmgr = new XmlNamespaceManager(doc.NameTable);
-                        nsmgr.AddNamespace("xn", "http://www.w3.org/1999/xhtml");
                         for (int i = 0; i < doc.GetElementsByTagName("applications")[0].ChildNodes.Count; i++)
                         {
                             var root = doc.GetElementsByTagName("applications")[0];
-                            var child = root.ChildNodes[i];
 
                             var node = root.ChildNodes[i].ChildNodes[0];
                             if (node.NodeType != XmlNodeType.Whitespace)
@@ -4057,8 +4046,6 @@ namespace ZALREREN
                 {
                     var list = "<docs>";
 
-                    var nsmgr = new XmlNamespaceManager(data.NameTable);
-                    nsmgr.AddNamespace("xn", "http://www.w3.org/1999/xhtml");
                     for (int i = 0; i < data.GetElementsByTagName("applications")[0].ChildNodes.Count; i++)
                     {
 
@@ -4193,13 +4180,9 @@ namespace ZALREREN
 
                     if (doc.GetElementsByTagName("applications")[0]?.ChildNodes.Count > 0)
                     {
-                        var nsmgr = new XmlNamespaceManager(doc.NameTable);
-                        nsmgr.AddNamespace("xn", "http://www.w3.org/1999/xhtml");
-
                         for (int i = 0; i < doc.GetElementsByTagName("applications")[0].ChildNodes.Count; i++)
                         {
                             var root = doc.GetElementsByTagName("applications")[0];
-                            var child = root.ChildNodes[i];
 
                             var node = root.ChildNodes[i].ChildNodes[0];
                             if (node.NodeType != XmlNodeType.Whitespace)
@@ -4471,8 +4454,6 @@ namespace ZALREREN
                 var selectFlags = X509SelectionFlag.SingleSelection;
 
                 store.Open(storeFlags);
-
-                var tmpStore = store.Certificates;
 
                 var x509ColForSignature = X509Certificate2UI.SelectFromCollection(
                                     new X509Certificate2Collection(
@@ -4893,8 +4874,6 @@ namespace ZALREREN
                 var certPass = "";
                 if (pass64 != null)
                     certPass = ConvertFromBase64String(pass64);
-
-                var errors = new List<string>();
 
                 var certData = Convert.FromBase64String(certData64);
                 var cert = new X509Certificate2(certData, certPass, X509KeyStorageFlags.DefaultKeySet);
@@ -5368,8 +5347,7 @@ namespace ZALREREN
         /// </returns>
         private static string BytesToHexString(byte[] value)
         {
-            var lstBuilder = BitConverter.ToString(value).Replace("-", string.Empty);
-            return lstBuilder;
+            return BitConverter.ToString(value).Replace("-", string.Empty);
         }
 
         /// <summary>
@@ -5435,12 +5413,9 @@ namespace ZALREREN
                 var docName = Path.GetFileName(docPath);
                 if (doc.GetElementsByTagName("applications")[0]?.ChildNodes.Count > 0)
                 {
-                    var nsmgr = new XmlNamespaceManager(doc.NameTable);
-                    nsmgr.AddNamespace("xn", "http://www.w3.org/1999/xhtml");
                     for (int i = 0; i < doc.GetElementsByTagName("applications")[0].ChildNodes.Count; i++)
                     {
                         var root = doc.GetElementsByTagName("applications")[0];
-                        var child = root.ChildNodes[i];
 
                         var node = root.ChildNodes[i].ChildNodes[0];
                         if (node.NodeType != XmlNodeType.Whitespace)
