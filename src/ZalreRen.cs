@@ -2097,10 +2097,9 @@ namespace ZALREREN
                 if (tsaService64 != null)
                     ConvertFromBase64String(tsaService64);
 
-                var signingCert = new X509Certificate2();
                 var CertStore = new X509Store(StoreName.My, StoreLocation.CurrentUser);
                 CertStore.Open(OpenFlags.ReadOnly);
-                signingCert = new X509Certificate2(CertStore.Certificates.Find(X509FindType.FindByThumbprint, thumbPrint, true)[0]);
+                var signingCert = new X509Certificate2(CertStore.Certificates.Find(X509FindType.FindByThumbprint, thumbPrint, true)[0]);
                 CertStore.Close();
                 if (signingCert == null)
                 {
@@ -2740,10 +2739,9 @@ namespace ZALREREN
                 if (tsaService64 != null)
                     ConvertFromBase64String(tsaService64);
 
-                var signingCert = new X509Certificate2();
                 var CertStore = new X509Store(StoreName.My, StoreLocation.CurrentUser);
                 CertStore.Open(OpenFlags.ReadOnly);
-                signingCert = new X509Certificate2(CertStore.Certificates.Find(X509FindType.FindByThumbprint, thumbPrint, true)[0]);
+                var signingCert = new X509Certificate2(CertStore.Certificates.Find(X509FindType.FindByThumbprint, thumbPrint, true)[0]);
                 CertStore.Close();
                 if (signingCert == null)
                 {
