@@ -16,7 +16,7 @@ namespace ZALREREN
     public partial class frmMain : Form
     {
         HttpListener listener;
-        Thread listenThread1;
+        Thread listenThread;
         // Ответ окна у каждого запроса свой: запросы выполняются в разных потоках
         [ThreadStatic]
         static string openFile = "";
@@ -100,9 +100,9 @@ namespace ZALREREN
                 listener.Start();
                 notifyIcon.BalloonTipText = "сервис запущен.";
                 notifyIcon.ShowBalloonTip(100);
-                listenThread1 = new Thread(this.startlistener);
-                listenThread1.SetApartmentState(ApartmentState.STA);
-                listenThread1.Start();
+                listenThread = new Thread(this.startlistener);
+                listenThread.SetApartmentState(ApartmentState.STA);
+                listenThread.Start();
             }
             catch (Exception ex)
             {
@@ -117,7 +117,7 @@ namespace ZALREREN
             notifyIcon.BalloonTipText = "сервис остановлен.";
             notifyIcon.ShowBalloonTip(100);
             Thread.Sleep(1000);
-            listenThread1.Abort();
+            listenThread.Abort();
             listener.Stop();
         }
 
@@ -881,17 +881,17 @@ namespace ZALREREN
         {
             if (e.Button == System.Windows.Forms.MouseButtons.Right)
             {
-                MenuItem menuitem1 = new MenuItem("&О программе");
-                MenuItem menuitem2 = new MenuItem("&Справка");
-                MenuItem menuitem3 = new MenuItem("&Выход");
-                menuitem1.Click += new System.EventHandler(menuItem1_Click);
-                menuitem2.Click += new System.EventHandler(menuItem2_Click);
-                menuitem3.Click += new System.EventHandler(menuItem3_Click);
+                MenuItem menuAbout = new MenuItem("&О программе");
+                MenuItem menuHelp = new MenuItem("&Справка");
+                MenuItem menuExit = new MenuItem("&Выход");
+                menuAbout.Click += new System.EventHandler(menuAbout_Click);
+                menuHelp.Click += new System.EventHandler(menuHelp_Click);
+                menuExit.Click += new System.EventHandler(menuExit_Click);
 
                 ContextMenu mnu = new ContextMenu();
-                mnu.MenuItems.Add(menuitem1);
-                mnu.MenuItems.Add(menuitem2);
-                mnu.MenuItems.Add(menuitem3);
+                mnu.MenuItems.Add(menuAbout);
+                mnu.MenuItems.Add(menuHelp);
+                mnu.MenuItems.Add(menuExit);
                 notifyIcon.ContextMenu?.Dispose();
                 notifyIcon.ContextMenu = mnu;
 
@@ -901,14 +901,14 @@ namespace ZALREREN
                 notifyIcon.ShowBalloonTip(100);
             }
         }
-        private void menuItem1_Click(object sender, EventArgs e)
+        private void menuAbout_Click(object sender, EventArgs e)
         {
             string version = GetVersion();
             MessageBox.Show(this, "Крипто-сервис ГУП \"LORNETIA\" работает.\n"
                             + "Версия " + version
                             + "\nЗадействованный адрес http://localhost:57336", System.Windows.Forms.Application.ProductName, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
         }
-        private void menuItem2_Click(object sender, EventArgs e)
+        private void menuHelp_Click(object sender, EventArgs e)
         {
             try
             {
@@ -927,7 +927,7 @@ namespace ZALREREN
                 MessageBox.Show(this, er.Message, System.Windows.Forms.Application.ProductName, System.Windows.Forms.MessageBoxButtons.OK);
             }
         }
-        private void menuItem3_Click(object sender, EventArgs e)
+        private void menuExit_Click(object sender, EventArgs e)
         {
             Close();
             Dispose();
